@@ -1,0 +1,26 @@
+using System.ComponentModel;
+
+namespace Evvovik.DentalUnitControl.Service {
+    /// <summary>
+    /// Provides data for the <see cref="DentalUnit.GetMessageStackCompleted"/> event.
+    /// </summary>
+    public class GetExtendedMessageStackCompletedEventArgs : AsyncCompletedEventArgs {
+        private ExtendedMessageStack m_MessageStack;
+
+        /// <summary>
+        /// Initializes a new class of <see cref="GetExtendedMessageStackCompletedEventArgs"/>. 
+        /// </summary>
+        /// <param name="messageStack">Message stack.</param>
+        public GetExtendedMessageStackCompletedEventArgs(ExtendedMessageStack messageStack)
+            : base(null, false, null) {
+            m_MessageStack = messageStack;
+        }
+
+        /// <summary>
+        /// Get message stack.
+        /// </summary>
+        public ExtendedMessageStack MessageStack {
+            get { return m_MessageStack; }
+        }
+    }
+}

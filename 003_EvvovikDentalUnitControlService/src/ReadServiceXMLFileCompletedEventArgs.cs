@@ -1,0 +1,26 @@
+using System.ComponentModel;
+
+namespace Evvovik.DentalUnitControl.Service {
+    /// <summary>
+    /// Provides data for the <see cref="DentalUnit.ReadServiceXMLFileCompleted"/> event.
+    /// </summary>
+    public class ReadServiceXMLFileCompletedEventArgs : AsyncCompletedEventArgs {
+        private ExtendedMessageStack m_MessageStack;
+
+        /// <summary>
+        /// Initializes a new class of <see cref="ReadServiceXMLFileCompletedEventArgs"/>. 
+        /// </summary>
+        /// <param name="messageStack">Message stack.</param>
+        public ReadServiceXMLFileCompletedEventArgs(ExtendedMessageStack messageStack)
+            : base(null, false, null) {
+            m_MessageStack = messageStack;
+        }
+
+        /// <summary>
+        /// Get message stack.
+        /// </summary>
+        public ExtendedMessageStack MessageStack {
+            get { return m_MessageStack; }
+        }
+    }
+}
