@@ -31,7 +31,7 @@ namespace Evvovik.DentalUnitControl.Service {
             set {
                 if (m_Operation != value) {
                     // Only for begin and end
-                    if ((m_Operation == ServiceManagementOperation.None) || (value == ServiceManagementOperation.None)) {
+                    if ((m_Operation == ServiceManagementOperation.NOP) || (value == ServiceManagementOperation.NOP)) {
                         m_Operation = value;
                         Log.WriteEntry(this, AppLogEntryType.Trace, "Operation changed: " + m_Operation.ToString());
                     }
