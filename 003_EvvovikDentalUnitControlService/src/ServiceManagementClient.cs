@@ -1710,7 +1710,7 @@ namespace Evvovik.DentalUnitControl.Service
         /// <summary>
         /// Requests the disconnects without waiting for them.
         /// </summary>
-        private void StopAllActivities()
+        internal void StopAllActivities()
         {
             m_CurrentTask.TaskState = ServiceManagementTaskState.CloseConnection;
             if (m_ServiceMessagesProtocolClient != null)

@@ -853,6 +853,11 @@ namespace Evvovik.DentalUnitControl.Service
         /// </summary>
         public void StopCurrentAction()
         {
+            // Each network client is asked to close its connection, without waiting for it.
+            foreach (ServiceManagementClient client in m_Clients.ToArray())
+            {
+                client.StopAllActivities();
+            }
         }
         /// <summary>
         /// This only sets a flag on each network client. The clients then end their work and raise

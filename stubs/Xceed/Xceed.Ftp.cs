@@ -182,16 +182,9 @@ namespace Xceed.Ftp
                 ReceivingFile(this, new TransferringFileEventArgs { RemoteFilename = remoteFilename, LocalFilename = localFilename });
             Run(() =>
             {
-                if (m_Aborted)
-                    throw new OperationCanceledException("Transfer aborted.");
-                FtpStatus status = session.DownloadFile(localFilename, remoteFilename, append ? FtpLocalExists.Resume : FtpLocalExists.Overwrite, FtpVerify.None, progress =>
-                {
-                    if (m_Aborted)
-                        throw new OperationCanceledException("Transfer aborted.");
-                    int percent = (int)Math.Max(0, Math.Min(100, progress.Progress));
-                    if (FileTransferStatus != null)
-                        FileTransferStatus(this, new FileTransferStatusEventArgs { RemoteFilename = remoteFilename, BytesPercent = percent, FilesPercent = percent });
-                });
+                ReportStatus(remoteFilename, 0);
+                FtpStatus status = session.DownloadFile(localFilename, remoteFilename, append ? FtpLocalExists.Resume : FtpLocalExists.Overwrite, FtpVerify.None,
+                    progress => ReportStatus(remoteFilename, progress.Progress));
                 if (status == FtpStatus.Failed)
                     throw new FtpReplyException("Receiving " + remoteFilename + " failed.");
             });
@@ -213,6 +206,18 @@ namespace Xceed.Ftp
             m_EndPoint = null;
             if (client != null)
                 Run(() => client.Dispose());
+        }
+
+        /// <summary>
+        /// Raises FileTransferStatus; an aborted transfer ends here.
+        /// </summary>
+        private void ReportStatus(string remoteFilename, double progress)
+        {
+            if (m_Aborted)
+                throw new OperationCanceledException("Transfer aborted.");
+            int percent = (int)Math.Max(0, Math.Min(100, progress));
+            if (FileTransferStatus != null)
+                FileTransferStatus(this, new FileTransferStatusEventArgs { RemoteFilename = remoteFilename, BytesPercent = percent, FilesPercent = percent });
         }
 
         private FluentFTP.FtpClient Session
