@@ -235,8 +235,16 @@ namespace Evvovik.Net.TcpIp
                 {
                     byte[] data = new byte[count];
                     Array.Copy(buffer, data, count);
-                    if (DataReceived != null)
-                        DataReceived(this, new DataReceivedEventArgs(data));
+                    try
+                    {
+                        if (DataReceived != null)
+                            DataReceived(this, new DataReceivedEventArgs(data));
+                    }
+                    catch (Exception ex)
+                    {
+                        // A handler's fault does not end the connection.
+                        Log.WriteEntry(this, AppLogEntryType.Error, "Handling received data failed.", ex);
+                    }
                 }
             }
             catch (Exception ex)
