@@ -357,6 +357,10 @@ namespace Evvovik.DentalUnitControl.Service
                                                            + m_CurrentTask.Operation);
             m_Clients.Clear();
             m_CurrentNetworkSessionMessageStack = new ExtendedMessageStack();
+            // Held until the count below is set: a start that completes early waits for it in
+            // Client_StartLiveLogCompleted.
+            lock (SyncLock)
+            {
             foreach (DentalUnitNetworkDevice dentalUnitNetworkDevice in dentalUnits)
             {
                 ServiceManagementClient SMC = new ServiceManagementClient(dentalUnitNetworkDevice);
@@ -373,6 +377,7 @@ namespace Evvovik.DentalUnitControl.Service
             // Client_StartLiveLogCompleted counts it down and reports the overall result only once
             // it reaches zero.
             m_UnitsStartingLiveLog = m_Clients.Count;
+            }
         }
 
         /// <summary>

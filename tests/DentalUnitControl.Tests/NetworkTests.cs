@@ -236,6 +236,8 @@ public class NetworkTests : IClassFixture<UnitsFixture>
             () => controller.GetExtendedMessageStackAsync(new[] { Absent })).MessageStack.ServiceMessages);
         Assert.NotNull(ServiceData.Await<AsyncCompletedEventArgs>(h => controller.StartLiveLogCompleted += h,
             () => controller.StartLiveLogAsync(new[] { Absent })).Error);
+        // The controller returns to StandBy just after raising StartLiveLogCompleted.
+        SpinWait.SpinUntil(() => controller.TaskState == ServiceManagementTaskState.StandBy, 2000);
         ServiceData.Await<GetAllLogFilesCompletedEventArgs>(h => controller.SaveCanLogFilesCompleted += h,
             () => controller.SaveCanLogFilesAsync(new[] { Absent }, Path.Combine(ServiceData.NewFolder(), "absent.ssm")));
         Assert.Equal(ServiceManagementTaskState.StandBy, controller.TaskState);
