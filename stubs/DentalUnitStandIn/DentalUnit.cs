@@ -150,7 +150,7 @@ namespace DentalUnitStandIn
             }
         }
 
-        protected void Send(Connection connection, DUCP document)
+        private void Send(Connection connection, DUCP document)
         {
             MemoryStream message = new MemoryStream();
             m_Serializer.Serialize(message, document);

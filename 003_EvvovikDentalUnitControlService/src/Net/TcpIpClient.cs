@@ -186,17 +186,19 @@ namespace Evvovik.Net.TcpIp
                     if (!connecting.AsyncWaitHandle.WaitOne(ConnectTimeout))
                         throw new TimeoutException("No answer from " + remoteIpAddress + ":" + m_Port);
                     tcpClient.EndConnect(connecting);
+                    bool closeRequested;
                     lock (m_SyncLock)
                     {
                         m_Opening = false;
-                        if (!m_CloseRequested)
+                        closeRequested = m_CloseRequested;
+                        if (!closeRequested)
                         {
                             m_TcpClient = tcpClient;
                             m_Stream = tcpClient.GetStream();
                             m_ConnectionState = EndpointConnectionState.OpenTcpIp;
                         }
                     }
-                    if (m_TcpClient != tcpClient)
+                    if (closeRequested)
                     {
                         tcpClient.Close();
                         SetState(EndpointConnectionState.Closed);
