@@ -6,14 +6,14 @@ namespace Bootloader
 {
     public partial class Bootloader
     {
-        // Aufbau der Image-Datei. tImageInfo wird Feld für Feld in Deklarationsreihenfolge gelesen,
-        // little-endian, 86 Bytes.
-        // Altes Mainboard: Bytes 0-999 Beschreibung (ASCII, mit 0 aufgefüllt), Byte 1000 = 1,
-        //   Bytes 1001-1086 tImageInfo, ab Byte 1087 die Pakete.
-        // Neues Mainboard: Bytes 0-7 unbenutzt, Byte 8 = 2, Bytes 9-94 tImageInfo,
-        //   Bytes 95-1094 Beschreibung, ab Byte 1095 die Pakete.
-        // Der Paketteil besteht aus ganzen 8-Byte-Paketen, mindestens einem und höchstens so vielen,
-        // wie ZielBuffer Zeilen hat; sonst antworten die Lader mit 1003.
+        // Layout of the image file. tImageInfo is read field by field in declaration order,
+        // little-endian, 86 bytes.
+        // Old mainboard: bytes 0-999 description (ASCII, padded with 0), byte 1000 = 1,
+        //   bytes 1001-1086 tImageInfo, the packets from byte 1087 on.
+        // New mainboard: bytes 0-7 unused, byte 8 = 2, bytes 9-94 tImageInfo,
+        //   bytes 95-1094 description, the packets from byte 1095 on.
+        // The packet part consists of whole 8-byte packets, at least one and at most as many
+        // as ZielBuffer has rows; otherwise the loaders answer 1003.
         private const int ImageInfoLaenge = 86;
         private const int BeschreibungLaenge = 1000;
 

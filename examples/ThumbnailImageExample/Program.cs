@@ -11,7 +11,10 @@ class Program
     [STAThread]
     static void Main()
     {
-        var form = new Form { Text = "Thumbnails", ClientSize = new Size(3 * 172, 120) };
+        // The tiles scale with their font, so a FlowLayoutPanel places them by their actual size and the form grows to hold them.
+        var form = new Form { Text = "Thumbnails", AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
+        var panel = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
+        form.Controls.Add(panel);
         var tiles = new List<ThumbnailImage>();
         Color[] colours = { Color.SteelBlue, Color.SeaGreen, Color.IndianRed };
         for (int key = 0; key < 3; key++)
@@ -22,7 +25,7 @@ class Program
                 graphics.Clear(colours[key]);
                 graphics.DrawString("Image " + (key + 1), SystemFonts.DefaultFont, Brushes.White, 10, 10);
             }
-            var tile = new ThumbnailImage { Key = key, Image = bitmap, Location = new Point(3 + key * 172, 3) };
+            var tile = new ThumbnailImage { Key = key, Image = bitmap };
             tile.ItemSelected += (sender, selectedKey) =>
             {
                 foreach (ThumbnailImage other in tiles)
@@ -30,7 +33,7 @@ class Program
                 Console.WriteLine("Selected tile {0}", selectedKey);
             };
             tiles.Add(tile);
-            form.Controls.Add(tile);
+            panel.Controls.Add(tile);
         }
         Application.Run(form);
     }

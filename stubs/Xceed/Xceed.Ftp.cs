@@ -1,5 +1,5 @@
 // Stand-in for the commercial Xceed FTP library: only the members part 003 calls. The FTP work is
-// handed on to FluentFTP; Connect only checks that the server answers, Login opens the session.
+// handed on to FluentFTP; Connect only checks that the end point accepts a TCP connection, Login opens the session.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -109,7 +109,7 @@ namespace Xceed.Ftp
         public event MultipleFileTransferErrorEventHandler MultipleFileTransferError;
 
         /// <summary>
-        /// Checks that an FTP server answers at the end point; throws FtpIOException if none does.
+        /// Checks that the end point accepts a TCP connection; throws FtpIOException if it does not.
         /// </summary>
         public void Connect(IPEndPoint endPoint)
         {
@@ -191,7 +191,8 @@ namespace Xceed.Ftp
         }
 
         /// <summary>
-        /// Stops the transfer that runs or starts next; it ends with an FtpIOException.
+        /// Marks the client as aborted: the running ReceiveFile, at its next status report, and every
+        /// later ReceiveFile of this client end with an FtpIOException; nothing clears the mark.
         /// </summary>
         public void Abort()
         {
