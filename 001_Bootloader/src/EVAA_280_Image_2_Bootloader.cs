@@ -127,6 +127,7 @@ namespace Bootloader
             catch (Exception exception)
             {
                 ProjectData.SetProjectError(exception);
+                stream?.Close();
                 privFehlerText = "1002: Die Image-Datei kann nicht eingelesen werden.";
                 ret = 1002;
                 ProjectData.ClearProjectError();
@@ -134,16 +135,17 @@ namespace Bootloader
             }
 
             // Byte 8 equal to 2 selects the new-mainboard loader. Otherwise byte 1000 must be 1
-            // for the old-mainboard loader, and anything else is rejected with 1002. Both loaders
-            // are given the path, not this buffer.
+            // for the old-mainboard loader, and anything else, a file too short to hold the
+            // marker included, is rejected with 1002. Both loaders are given the path, not this
+            // buffer.
             int funcruck =0;
             // 1. Check        
-            if (ImageBuffer[8] != 2 & 1 == ImageBuffer[1000])
+            if (ImageBuffer.Length > 1000 && ImageBuffer[8] != 2 & 1 == ImageBuffer[1000])
             {
                 is_new_mainboard = false;
                 funcruck = ImageLaden_old_mainboard(ref DateinameUndPfad);
             }
-            else if (ImageBuffer[8] == 2)
+            else if (ImageBuffer.Length > 8 && ImageBuffer[8] == 2)
             {
                 is_new_mainboard = true;
                 funcruck = ImageLaden_new_mainboard(ref DateinameUndPfad);
@@ -166,11 +168,10 @@ namespace Bootloader
                 ret = 1004;
                 return ret;
             }
-            // Rewinds to the first packet and clears any pending replies. The loaded image is
-            // kept.
+            // Rewinds to the first packet and clears any pending replies. The loaded image and its
+            // mainboard kind are kept.
             PosZielBuffer = 0;
             AntwortZaehler = 0;
-            is_new_mainboard = false;
             return ret;
         }
 

@@ -94,6 +94,8 @@ public class BootloaderTests
         string noMarker = Image(false, 0, 8);
         File.WriteAllBytes(noMarker, new byte[1200]);
         Assert.Equal(1002, bootloader.ImageLaden(ref noMarker));
+        File.WriteAllBytes(noMarker, new byte[500]);
+        Assert.Equal(1002, bootloader.ImageLaden(ref noMarker));
 
         foreach (string path in new[] { Image(false, 0, 0), Image(true, 0, 12), Image(false, 0, 8 * 200002) })
         {
@@ -164,5 +166,12 @@ public class BootloaderTests
         Assert.Equal(0, bootloader.ImageReset());
         Assert.Equal(0, Fetch(bootloader, out packet, out expected));
         Assert.Equal(Packet(10), packet);
+
+        // A new-mainboard image stays one: its packet 93 still expects one reply.
+        bootloader = Loaded(Image(true, 0, 0, Packet(93), Packet(11)));
+        Fetch(bootloader, out packet, out expected);
+        Assert.Equal(0, bootloader.ImageReset());
+        Assert.Equal(0, Fetch(bootloader, out packet, out expected));
+        Assert.Equal(1, expected);
     }
 }
