@@ -308,8 +308,10 @@ namespace Evvovik.DentalUnitControl.Service {
                 }
 
                 try {
-                    messageStack.m_MaintenanceTaskLogs = XDocument.Load(resultDirectory.GetFiles("MaintenanceTaskLogs.xml")[0].FullName);
-                    messageStack.m_UnitMemory = XDocument.Load(resultDirectory.GetFiles("UnitMemory.xml")[0].FullName);
+                    if (resultDirectory.GetFiles("MaintenanceTaskLogs.xml").Length > 0)
+                        messageStack.m_MaintenanceTaskLogs = XDocument.Load(resultDirectory.GetFiles("MaintenanceTaskLogs.xml")[0].FullName);
+                    if (resultDirectory.GetFiles("UnitMemory.xml").Length > 0)
+                        messageStack.m_UnitMemory = XDocument.Load(resultDirectory.GetFiles("UnitMemory.xml")[0].FullName);
                 } catch (Exception){
                 }
 

@@ -132,9 +132,16 @@ namespace Evvovik.DentalUnitControl.Service
         /// <exception cref="System.InvalidOperationException">Another operation still running.</exception>
         public void GetServiceDataAsync(DirectoryInfo rootDirectory)
         {
+            // The task is taken under the lock before the worker is queued, so a second request
+            // finds it busy.
+            lock (this.m_CurrentTask)
+            {
             if (this.m_CurrentTask.TaskState != ServiceManagementTaskState.StandBy)
             {
                 throw new InvalidOperationException("Another operation still running: " + this.m_CurrentTask.Operation);
+            }
+            this.m_CurrentTask.Operation = ServiceManagementOperation.ReadServiceXMLFile;
+            this.m_CurrentTask.TaskState = ServiceManagementTaskState.ReadingServiceXMLFile;
             }
 
             // GetServiceData runs on a thread-pool thread, and the completion and update events it
@@ -157,10 +164,22 @@ namespace Evvovik.DentalUnitControl.Service
             {
                 this.m_CurrentTask.TaskResult = ServiceManagementTaskResult.Succeeded;
                 this.m_CurrentTask.TaskState = ServiceManagementTaskState.ReadingServiceXMLFileNoFileFound;
+                if (this.m_CurrentTask.Operation == ServiceManagementOperation.ReadServiceXMLFile)
+                {
+                    this.m_CurrentTask.Operation = ServiceManagementOperation.NOP;
+                    this.m_CurrentTask.TaskState = ServiceManagementTaskState.StandBy;
+                }
                 this.OnGetServiceDataCompleted(new ReadServiceXMLFileCompletedEventArgs(null));
 
                 return null;
             }
+
+            // Each read starts afresh, so a second read on this instance gives the same result as
+            // the first.
+            this.Error = false;
+            this.m_UnitConfiguration = null;
+            this.m_MessageStack = null;
+            this.m_ServiceProtocols = null;
 
             var result = new ExtendedMessageStack(rootDirectory, this.DentalUnit);
 
@@ -312,8 +331,8 @@ namespace Evvovik.DentalUnitControl.Service
                 // ReadFirmwareXMLNode sets m_DentalUnitType, which message rows are tagged with.
                 // It also creates the SystemConfiguration table, whose NodesCount_DUMC and
                 // OptionsCount_DUMC columns ReadNodesXMLNode fills. All four steps share one try,
-                // so an exception in one skips the later ones and leaves their stored DataSets as
-                // they were.
+                // so an exception in one skips the later ones and leaves their stored DataSets
+                // empty.
                 this.ReadFirmwareXMLNode(firmwareData);
                 this.ReadNodesXMLNode(configData);
                 this.ReadMessageStackXMLNode(messageData);
@@ -329,8 +348,6 @@ namespace Evvovik.DentalUnitControl.Service
             result.UnitConfiguration = this.m_UnitConfiguration;
             result.ServiceProtocols = this.m_ServiceProtocols;
 
-            // Error is cleared only by the constructor, so once set it stays set for every later
-            // call on this instance.
             if (!Error)
             {
                 this.m_CurrentTask.TaskResult = ServiceManagementTaskResult.Succeeded;
@@ -485,9 +502,8 @@ namespace Evvovik.DentalUnitControl.Service
                 this.m_MessageStack = new DataSet();
             }
 
-            // m_MessageStack lives as long as this instance and is never reset, so messages from
-            // every call accumulate here. Because the Message key was cleared, Merge appends rows
-            // instead of overwriting earlier rows that have equal ids.
+            // m_MessageStack collects the messages of one read. Because the Message key was
+            // cleared, Merge appends rows instead of overwriting earlier rows that have equal ids.
             this.m_MessageStack.Merge(dataSet);
 
             if (this.MessageStackUpdated != null)
@@ -900,8 +916,8 @@ namespace Evvovik.DentalUnitControl.Service
             }
 
             this.m_ServiceProtocols.Merge(configData);
-            // The event carries only this call's protocols, while m_ServiceProtocols accumulates
-            // across calls. MessageStackUpdated, by contrast, carries the accumulated set.
+            // The event carries configData, not m_ServiceProtocols; MessageStackUpdated, by
+            // contrast, carries m_MessageStack.
             this.OnServiceProtocolsUpdated(new ServiceProtocolsUpdatedEventArgs(configData));
         }
 
@@ -916,9 +932,16 @@ namespace Evvovik.DentalUnitControl.Service
         /// <exception cref="System.InvalidOperationException">Another operation still running.</exception>
         public void GetCanLogAndServiceDataFilesAsync(DirectoryInfo directoryInfo, DateTime? from, DateTime? until)
         {
+            // As in GetServiceDataAsync. The SaveCanLogFiles operation also keeps the service data
+            // step from returning the task to StandBy before the CAN log files are copied.
+            lock (this.m_CurrentTask)
+            {
             if (this.m_CurrentTask.TaskState != ServiceManagementTaskState.StandBy)
             {
                 throw new InvalidOperationException("Another operation still running: " + this.m_CurrentTask.Operation);
+            }
+            this.m_CurrentTask.Operation = ServiceManagementOperation.SaveCanLogFiles;
+            this.m_CurrentTask.TaskState = ServiceManagementTaskState.ReadingServiceXMLFile;
             }
 
             ThreadPool.QueueUserWorkItem((state) => this.GetCanLogAndServiceDataFiles(directoryInfo, from, until));
@@ -977,6 +1000,11 @@ namespace Evvovik.DentalUnitControl.Service
             {
                 this.m_CurrentTask.TaskResult = ServiceManagementTaskResult.Succeeded;
                 this.m_CurrentTask.TaskState = ServiceManagementTaskState.GetLogFilesNoFileFound;
+                if (this.m_CurrentTask.Operation == ServiceManagementOperation.SaveCanLogFiles)
+                {
+                    this.m_CurrentTask.Operation = ServiceManagementOperation.NOP;
+                    this.m_CurrentTask.TaskState = ServiceManagementTaskState.StandBy;
+                }
                 return;
             }
 

@@ -480,9 +480,9 @@ namespace Evvovik.DentalUnitControl.Service
             {
                 m_CurrentTask.TaskResult = ServiceManagementTaskResult.Succeeded;
             }
-            // GetMessageStack and GetUnitConfiguration overwrite Operation with their own value
-            // and reset it to NOP when they finish. This cleanup runs only if Operation is still
-            // GetExtendedMessageStack.
+            // Operation only changes from or to NOP, so GetMessageStack and GetUnitConfiguration
+            // keep GetExtendedMessageStack and leave this cleanup to it. It runs only if Operation is
+            // still GetExtendedMessageStack, not the SaveCanLogFiles of a caller.
             if (m_CurrentTask.Operation == ServiceManagementOperation.GetExtendedMessageStack)
             {
                 Disconnect();
@@ -605,8 +605,8 @@ namespace Evvovik.DentalUnitControl.Service
             {
                 m_CurrentTask.TaskResult = ServiceManagementTaskResult.Error;
             }
-            // The inner GetExtendedMessageStack replaces Operation, so this cleanup runs only if
-            // Operation is still SaveCanLogFiles.
+            // The inner GetExtendedMessageStack keeps Operation at SaveCanLogFiles, so this cleanup
+            // runs here.
             if (m_CurrentTask.Operation == ServiceManagementOperation.SaveCanLogFiles)
             {
                 Disconnect();
@@ -654,6 +654,7 @@ namespace Evvovik.DentalUnitControl.Service
                 m_CurrentTask.Operation = ServiceManagementOperation.RunLiveLog;
                 m_CurrentTask.TaskState = ServiceManagementTaskState.LiveLogStartRequested;
                 m_CurrentTask.TaskResult = ServiceManagementTaskResult.InProgress;
+                m_ResponseTimeout = false;
                 m_ServiceMessagesProtocolClient.SendStartLiveLog();
                 bool result = AwaitResponse(ServiceManagementTaskState.LiveLogRunning, MaxResponseTime);
                 this.m_ProcessLiveLog = result;
@@ -848,7 +849,8 @@ namespace Evvovik.DentalUnitControl.Service
         /// <summary>
         /// Reads the protocol client's own state rather than the event args. Failed and CloseTcpIp
         /// stop the timer and mark pending work as interrupted. A reopen re-arms the timer for
-        /// interrupted work, and Closed returns interrupted work to StandBy.
+        /// interrupted work. Closed returns interrupted work to StandBy, or wakes a message stack
+        /// request that still waits as a timeout does.
         /// </summary>
         private void m_ServiceMessagesProtocolClient_ConnectionStateChanged(object sender, EventArgs e)
         {
@@ -885,6 +887,13 @@ namespace Evvovik.DentalUnitControl.Service
                             case ServiceManagementTaskState.GetMessageStackInterrupted:
                             case ServiceManagementTaskState.LiveLogInterrupted:
                                 {
+                                    // GetMessageStack still waits unless a timeout has woken it: the
+                                    // timer fires at once, and GetMessageStack returns to StandBy.
+                                    if (m_CurrentTask.TaskState == ServiceManagementTaskState.GetMessageStackInterrupted && !m_ResponseTimeout)
+                                    {
+                                        m_ResponseTimer.Change(0, Timeout.Infinite);
+                                        break;
+                                    }
                                     m_CurrentTask.Operation = ServiceManagementOperation.NOP;
                                     m_CurrentTask.TaskState = ServiceManagementTaskState.StandBy;
                                 }
@@ -1044,8 +1053,13 @@ namespace Evvovik.DentalUnitControl.Service
             m_ResponseTimer.Change(Timeout.Infinite, Timeout.Infinite);
             if (e.Error.CommandResult == DUCPServiceUnitConfigurationResponseErrorCommandResult.NoError)
             {
+                // A response without data counts as none: the timer fires at once and the wait
+                // ends as on a timeout.
                 if (e.Data == null)
+                {
+                    m_ResponseTimer.Change(0, Timeout.Infinite);
                     return;
+                }
                 m_UnitConfiguration = new DataSet();
                 // Read from the start, whatever position the stream was left at.
                 e.MessageStream.Seek(0, SeekOrigin.Begin);
@@ -1098,8 +1112,13 @@ namespace Evvovik.DentalUnitControl.Service
             if (e.Error.CommandResult == DUCPServiceUnitConfigurationResponseErrorCommandResult.NoError)
             {
                 #region Process received data
+                // As in the firmware handler, a response without nodes ends the wait as on a
+                // timeout.
                 if (e.Data.Node == null)
+                {
+                    m_ResponseTimer.Change(0, Timeout.Infinite);
                     return;
+                }
                 DataSet nodesDataSet = new DataSet();
                 e.MessageStream.Seek(0, SeekOrigin.Begin);
                 XmlReader xmlReader = XmlReader.Create(e.MessageStream);
@@ -1262,8 +1281,9 @@ namespace Evvovik.DentalUnitControl.Service
             m_ResponseReceived.Set();
         }
         /// <summary>
-        /// Only the firmware request is tracked here. A failure marks it interrupted, while
-        /// CloseTcpIp during that request returns the task straight to StandBy.
+        /// The firmware and nodes requests are tracked here. A failure marks them interrupted,
+        /// while CloseTcpIp during either returns the task straight to StandBy. CloseTcpIp, and
+        /// Closed after a failure, wake the waiting GetUnitConfiguration as a timeout does.
         /// </summary>
         private void m_UnitConfigurationProtocolClient_ConnectionStateChanged(object sender, EventArgs e)
         {
@@ -1288,18 +1308,28 @@ namespace Evvovik.DentalUnitControl.Service
                     switch (m_CurrentTask.TaskState)
                     {
                         case ServiceManagementTaskState.GetUnitConfigurationFirmwareRequested:
+                        case ServiceManagementTaskState.GetUnitConfigurationNodesRequested:
                             m_CurrentTask.TaskState = ServiceManagementTaskState.GetUnitConfigurationInterrupted;
                             break;
                         default:
                             break;
                     }
                     break;
+                // GetUnitConfiguration still waits. Unless a timeout has woken it already, the timer
+                // fires at once.
+                case EndpointConnectionState.Closed:
+                    if (m_CurrentTask.TaskState == ServiceManagementTaskState.GetUnitConfigurationInterrupted && !m_ResponseTimeout)
+                        m_ResponseTimer.Change(0, Timeout.Infinite);
+                    break;
                 case EndpointConnectionState.CloseTcpIp:
                     m_ResponseTimer.Change(Timeout.Infinite, Timeout.Infinite);
                     switch (m_CurrentTask.TaskState)
                     {
                         case ServiceManagementTaskState.GetUnitConfigurationFirmwareRequested:
+                        case ServiceManagementTaskState.GetUnitConfigurationNodesRequested:
                             m_CurrentTask.TaskState = ServiceManagementTaskState.StandBy;
+                            if (!m_ResponseTimeout)
+                                m_ResponseTimer.Change(0, Timeout.Infinite);
                             break;
                         default:
                             break;

@@ -89,6 +89,11 @@ namespace Evvovik.DentalUnitControl.Service
             // The client list is reused between operations. The completion handlers treat its
             // count reaching zero as the end of the whole operation.
             m_Clients.Clear();
+            m_ProtocolError = false;
+            // Held until every client is in the list: a client that completes early waits for it
+            // in its completion handler.
+            lock (SyncLock)
+            {
             foreach (DentalUnitNetworkDevice dentalUnitNetworkDevice in dentalUnits)
             {
                 ServiceManagementClient SMC = new ServiceManagementClient(dentalUnitNetworkDevice);
@@ -102,6 +107,7 @@ namespace Evvovik.DentalUnitControl.Service
                 // All handlers are attached before the async call starts, so events raised early
                 // by the client are not lost.
                 SMC.GetExtendedMessageStackAsync(m_CurrentNetworkSessionMessageStack.ResultDirectory);
+            }
             }
         }
 
@@ -120,6 +126,10 @@ namespace Evvovik.DentalUnitControl.Service
 
             m_CurrentUnitConfiguration = new DataSet();
             m_Clients.Clear();
+            m_ProtocolError = false;
+            // Held until every client is in the list, as in GetExtendedMessageStackAsync.
+            lock (SyncLock)
+            {
             foreach (DentalUnitNetworkDevice dentalUnitNetworkDevice in dentalUnits)
             {
                 ServiceManagementClient SMC = new ServiceManagementClient(dentalUnitNetworkDevice);
@@ -130,6 +140,7 @@ namespace Evvovik.DentalUnitControl.Service
                 SMC.UnitConfigurationUpdated += Client_UnitConfigurationUpdated;
                 SMC.GetUnitConfigurationCompleted += Client_GetUnitConfigurationCompleted;
                 SMC.GetUnitConfigurationAsync();
+            }
             }
         }
 
@@ -166,6 +177,11 @@ namespace Evvovik.DentalUnitControl.Service
 
             m_CurrentNetworkSessionMessageStack = new ExtendedMessageStack();
             m_Clients.Clear();
+            m_ProtocolError = false;
+            // Held until every client is in the list and counted, as in
+            // GetExtendedMessageStackAsync.
+            lock (SyncLock)
+            {
             foreach (DentalUnitNetworkDevice dentalUnitNetworkDevice in dentalUnits)
             {
                 ServiceManagementClient SMC = new ServiceManagementClient(dentalUnitNetworkDevice);
@@ -180,6 +196,7 @@ namespace Evvovik.DentalUnitControl.Service
             // The count is taken after the loop, so it equals the number of units passed in. The
             // progress formula divides by it.
             m_UnitsFetchingAllLogFiles = m_Clients.Count;
+            }
         }
 
         void client_GetCanLogFilesProgressChanged(object sender, GetCanLogFilesProgressChangedEventArgs e)
@@ -224,6 +241,9 @@ namespace Evvovik.DentalUnitControl.Service
             m_ClientsFileReader.Clear();
             m_CurrentSDCardSessionMessageStack = new ExtendedMessageStack();
 
+            // Held until every reader is in the list, as in GetExtendedMessageStackAsync.
+            lock (SyncLock)
+            {
             foreach (DentalUnitSDCardDevice dentalUnitSDCardDevice in serviceUnits)
             {
                 ServiceFileReaderClient SMC = new ServiceFileReaderClient(dentalUnitSDCardDevice);
@@ -235,6 +255,7 @@ namespace Evvovik.DentalUnitControl.Service
                 SMC.UnitConfigurationUpdated += Client_UnitConfigurationUpdated;
                 SMC.ServiceProtocolsUpdated += client_ServiceProtocolsUpdated;
                 SMC.GetServiceDataAsync(m_CurrentSDCardSessionMessageStack.ResultDirectory);
+            }
             }
         }
 
@@ -270,6 +291,9 @@ namespace Evvovik.DentalUnitControl.Service
 
             m_ClientsFileReader.Clear();
             m_CurrentSDCardSessionMessageStack = new ExtendedMessageStack();
+            // Held until every reader is in the list, as in GetExtendedMessageStackAsync.
+            lock (SyncLock)
+            {
             foreach (DentalUnitSDCardDevice dentalUnitSDCardDevice in serviceUnits)
             {
                 ServiceFileReaderClient SMC = new ServiceFileReaderClient(dentalUnitSDCardDevice);
@@ -278,6 +302,7 @@ namespace Evvovik.DentalUnitControl.Service
                 SMC.GetCanLogAndServiceDataFilesProgressChanged += Client_GetCanLogAndServiceDataFilesProgressChanged;
                 SMC.GetCanLogAndServiceDataFilesCompleted += Client_GetCanLogAndServiceDataFilesCompleted;
                 SMC.GetCanLogAndServiceDataFilesAsync(m_CurrentSDCardSessionMessageStack.ResultDirectory, from, until);
+            }
             }
         }
 
@@ -356,6 +381,7 @@ namespace Evvovik.DentalUnitControl.Service
                 throw new System.InvalidOperationException("Async operation not completed: "
                                                            + m_CurrentTask.Operation);
             m_Clients.Clear();
+            m_ProtocolError = false;
             m_CurrentNetworkSessionMessageStack = new ExtendedMessageStack();
             // Held until the count below is set: a start that completes early waits for it in
             // Client_StartLiveLogCompleted.
@@ -431,8 +457,7 @@ namespace Evvovik.DentalUnitControl.Service
                 ((ServiceManagementClient) sender).MessageStackUpdated -= Client_MessageStackUpdated;
                 ((ServiceManagementClient) sender).UnitConfigurationUpdated -= Client_UnitConfigurationUpdated;
                 // A protocol error of any unit is remembered for the whole operation and reported
-                // after the completion event. The flag is never reset in the shown code, so it
-                // stays set for later operations.
+                // after the completion event. The next operation's start clears the flag.
                 if (((ServiceManagementClient)sender).ProtocolError)
                 {
                     m_ProtocolError = true;
@@ -743,7 +768,8 @@ namespace Evvovik.DentalUnitControl.Service
             if (m_CurrentTask.TaskState == ServiceManagementTaskState.LiveLogRunning ||
                 m_CurrentTask.TaskState == ServiceManagementTaskState.LiveLogPause)
             {
-                foreach (ServiceManagementClient SMC in m_Clients)
+                // A copy: a unit whose stop completes is removed from m_Clients meanwhile.
+                foreach (ServiceManagementClient SMC in m_Clients.ToArray())
                 {
                     SMC.StopExtendedLiveLogAsync(m_CurrentNetworkSessionMessageStack.ResultDirectory);
                 }

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using DentalUnitStandIn;
 using Evvovik.DentalUnitControl.Device;
 using Evvovik.DentalUnitControl.Service;
@@ -57,20 +58,38 @@ public sealed class UnitsFixture : IDisposable
 }
 
 /// <summary>
-/// A unit that answers commands as the test says: null keeps it silent.
+/// A unit that answers commands as the test says, given the command and the unit's own reply:
+/// null keeps it silent.
 /// </summary>
 internal class ScriptedUnit : DentalUnit
 {
-    private readonly Func<DUCP, DUCP> m_Answer;
+    private readonly Func<DUCP, DUCP, DUCP> m_Answer;
 
-    public ScriptedUnit(string address, string dataFile, Func<DUCP, DUCP> answer) : base(IPAddress.Parse(address), dataFile)
+    public ScriptedUnit(string address, string dataFile, Func<DUCP, DUCP, DUCP> answer) : base(IPAddress.Parse(address), dataFile)
     {
         m_Answer = answer;
     }
 
     protected override DUCP Answer(DUCP command, Connection connection)
     {
-        return m_Answer(command);
+        return m_Answer(command, base.Answer(command, connection));
+    }
+}
+
+/// <summary>
+/// A unit that is switched off when the first command reaches it.
+/// </summary>
+internal class VanishingUnit : DentalUnit
+{
+    public VanishingUnit(string address, string dataFile) : base(IPAddress.Parse(address), dataFile)
+    {
+    }
+
+    protected override DUCP Answer(DUCP command, Connection connection)
+    {
+        Dispose();
+        connection.Stream.Close();
+        return null;
     }
 }
 
@@ -87,6 +106,11 @@ public class NetworkTests : IClassFixture<UnitsFixture>
     }
 
     private static DataSet UnitConfiguration(ServiceManagementController controller, params DentalUnitNetworkDevice[] units)
+    {
+        return UnitConfiguration(controller, (IEnumerable<DentalUnitNetworkDevice>)units);
+    }
+
+    private static DataSet UnitConfiguration(ServiceManagementController controller, IEnumerable<DentalUnitNetworkDevice> units)
     {
         return ServiceData.Await<GetUnitConfigurationCompletedEventArgs>(h => controller.GetUnitConfigurationCompleted += h,
             () => controller.GetUnitConfigurationAsync(units)).UnitConfiguration;
@@ -118,6 +142,22 @@ public class NetworkTests : IClassFixture<UnitsFixture>
         Assert.Equal(new[] { "DentalUnit (127.0.0.1)", "DentalUnit (127.0.0.2)" },
             configuration.Tables["SystemConfiguration"].Rows.Cast<DataRow>().Select(row => (string)row["DentalUnit_DUMC"]).OrderBy(name => name));
         Assert.Equal(4, configuration.Tables["SystemConfigurationNodes"].Rows.Count);
+
+        // The first unit completes before the second is handed in; the one completion waits for it.
+        int completions = 0;
+        controller.GetUnitConfigurationCompleted += (sender, e) => Interlocked.Increment(ref completions);
+        configuration = UnitConfiguration(controller, Slowly(Unit1, Unit2));
+        Assert.Equal(2, configuration.Tables["SystemConfiguration"].Rows.Count);
+        Assert.Equal(1, completions);
+    }
+
+    private static IEnumerable<DentalUnitNetworkDevice> Slowly(params DentalUnitNetworkDevice[] units)
+    {
+        foreach (DentalUnitNetworkDevice unit in units)
+        {
+            yield return unit;
+            Thread.Sleep(1000);
+        }
     }
 
     [Fact]
@@ -247,7 +287,7 @@ public class NetworkTests : IClassFixture<UnitsFixture>
     [Fact]
     public void SilentUnit_EndsInResponseTimeout()
     {
-        using (new ScriptedUnit("127.0.0.4", m_Units.DataFile, command => null))
+        using (new ScriptedUnit("127.0.0.4", m_Units.DataFile, (command, reply) => null))
         {
             var client = new ServiceManagementClient(new DentalUnitNetworkDevice("127.0.0.4"));
             var states = new List<ServiceManagementTaskState>();
@@ -264,7 +304,7 @@ public class NetworkTests : IClassFixture<UnitsFixture>
     [Fact]
     public void ReplyWithErrorResult_GivesNoConfiguration()
     {
-        Func<DUCP, DUCP> failing = command => new DUCP { Item = new DUCPUnitConfiguration { Item = new DUCPUnitConfigurationResponse {
+        Func<DUCP, DUCP, DUCP> failing = (command, reply) => new DUCP { Item = new DUCPUnitConfiguration { Item = new DUCPUnitConfigurationResponse {
             Error = new DUCPUnitConfigurationResponseError { CommandResult = DUCPServiceUnitConfigurationResponseErrorCommandResult.CommandFailed },
             Item = ((DUCPUnitConfigurationCommand)((DUCPUnitConfiguration)command.Item).Item).ItemElementName == ItemChoiceType1.GetFirmware
                 ? (object)new DUCPUnitConfigurationResponseFirmware() : new DUCPUnitConfigurationResponseNodes() } } };
@@ -273,6 +313,55 @@ public class NetworkTests : IClassFixture<UnitsFixture>
             var client = new ServiceManagementClient(new DentalUnitNetworkDevice("127.0.0.5"));
             Assert.Null(client.GetUnitConfiguration());
             Assert.Equal(ServiceManagementTaskState.StandBy, client.TaskState);
+        }
+    }
+
+    private static void EndsWithError(ServiceManagementClient client, Action request)
+    {
+        Assert.True(Task.Run(request).Wait(30000), "The request did not end.");
+        Assert.Equal(ServiceManagementTaskResult.Error, client.TaskResult);
+        Assert.Equal(ServiceManagementTaskState.StandBy, client.TaskState);
+    }
+
+    [Fact]
+    public void ReplyWithoutNodes_OrUnitGoneDuringRequest_EndsWithError()
+    {
+        Func<DUCP, DUCP, DUCP> noNodes = (command, reply) =>
+        {
+            var response = (DUCPUnitConfigurationResponse)((DUCPUnitConfiguration)reply.Item).Item;
+            if (response.Item is DUCPUnitConfigurationResponseNodes)
+                response.Item = new DUCPUnitConfigurationResponseNodes();
+            return reply;
+        };
+        using (new ScriptedUnit("127.0.0.5", m_Units.DataFile, noNodes))
+        {
+            var client = new ServiceManagementClient(new DentalUnitNetworkDevice("127.0.0.5"));
+            EndsWithError(client, () => client.GetUnitConfiguration());
+        }
+        foreach (bool configuration in new[] { false, true })
+        {
+            using (new VanishingUnit("127.0.0.4", m_Units.DataFile))
+            {
+                var client = new ServiceManagementClient(new DentalUnitNetworkDevice("127.0.0.4"));
+                EndsWithError(client, () => { if (configuration) client.GetUnitConfiguration(); else client.GetMessageStack(); });
+            }
+        }
+    }
+
+    [Fact]
+    public void ProtocolError_IsReportedForItsOperationOnly()
+    {
+        Func<DUCP, DUCP, DUCP> newerProtocol = (command, reply) => { ((DUCPUnitConfiguration)reply.Item).MajorVersion = 9; return reply; };
+        using (new ScriptedUnit("127.0.0.5", m_Units.DataFile, newerProtocol))
+        {
+            var controller = new ServiceManagementController();
+            int errors = 0;
+            controller.ProtocolErrorOccurred += (sender, e) => Interlocked.Increment(ref errors);
+            UnitConfiguration(controller, new DentalUnitNetworkDevice("127.0.0.5"));
+            Assert.True(SpinWait.SpinUntil(() => errors == 1, 2000));
+            UnitConfiguration(controller, Unit1);
+            Thread.Sleep(500);
+            Assert.Equal(1, errors);
         }
     }
 

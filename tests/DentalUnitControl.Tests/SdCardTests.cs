@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Evvovik.DentalUnitControl.Device;
 using Evvovik.DentalUnitControl.Service;
 using Xunit;
@@ -41,6 +42,54 @@ public class SdCardTests
         Assert.Equal(4, stack.UnitConfiguration.Tables["SystemConfigurationNodes"].Rows.Count);
         Assert.Equal(6, stack.UnitConfiguration.Tables["SystemConfigurationNodesOptions"].Rows.Count);
         Assert.Equal(6, stack.ServiceProtocols.Tables["ServiceProtocols"].Rows.Count);
+    }
+
+    private static ExtendedMessageStack Read(ServiceFileReaderClient client)
+    {
+        return ServiceData.Await<ReadServiceXMLFileCompletedEventArgs>(h => client.GetServiceDataCompleted += h, () => client.GetServiceDataAsync(new DirectoryInfo(ServiceData.NewFolder()))).MessageStack;
+    }
+
+    [Fact]
+    public void Client_ReadsAgainOnTheSameInstance()
+    {
+        string card = ServiceData.Card(CanLogs, "<ServiceData>");
+        var client = new ServiceFileReaderClient(new DentalUnitSDCardDevice(card));
+        Read(client);
+        Assert.True(client.Error);
+
+        File.WriteAllText(Path.Combine(card, "Service0.xml"), ServiceData.File(ServiceData.Message(1, 1, Day)).ToString());
+        foreach (int read in new[] { 1, 2 })
+        {
+            ExtendedMessageStack stack = Read(client);
+            Assert.False(client.Error);
+            Assert.Equal(1, stack.ServiceMessages.Tables["Message"].Rows.Count);
+            Assert.Equal(2, stack.UnitConfiguration.Tables["SystemConfigurationNodes"].Rows.Count);
+            Assert.Equal(3, stack.ServiceProtocols.Tables["ServiceProtocols"].Rows.Count);
+        }
+
+        // A second request before the first has started is refused.
+        ServiceData.Await<ReadServiceXMLFileCompletedEventArgs>(h => client.GetServiceDataCompleted += h, () =>
+        {
+            client.GetServiceDataAsync(new DirectoryInfo(ServiceData.NewFolder()));
+            Assert.Throws<InvalidOperationException>(() => client.GetServiceDataAsync(new DirectoryInfo(ServiceData.NewFolder())));
+        });
+    }
+
+    [Fact]
+    public void Client_WithoutFilesToRead_ReturnsToStandBy()
+    {
+        var client = new ServiceFileReaderClient(new DentalUnitSDCardDevice(ServiceData.Card(CanLogs)));
+        Assert.Null(Read(client));
+        Assert.Null(Read(client));
+
+        // No CAN log file in the range.
+        var done = new System.Threading.ManualResetEvent(false);
+        EventHandler<GetCanLogFilesCompletedEventArgs> completed = (sender, e) => done.Set();
+        typeof(ServiceFileReaderClient).GetEvent("GetCanLogAndServiceDataFilesCompleted", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            .GetAddMethod(true).Invoke(client, new object[] { completed });
+        client.GetCanLogAndServiceDataFilesAsync(new DirectoryInfo(ServiceData.NewFolder()), new DateTime(2020, 1, 1), new DateTime(2020, 1, 2));
+        Assert.True(done.WaitOne(10000));
+        Assert.Null(Read(client));
     }
 
     [Fact]
@@ -96,6 +145,12 @@ public class SdCardTests
         Assert.Equal(stack.MaintenanceTaskLogs.ToString(), loaded.MaintenanceTaskLogs.ToString());
         Assert.Equal("1520", loaded.UnitMemory.Descendants("Value").Single().Value);
         Assert.Equal("SDCard (412345)", loaded.GetFileNameProposal());
+
+        // Without maintenance logs, the unit memory is still loaded.
+        XElement file = ServiceData.File(ServiceData.Message(1, 1, Day));
+        file.Element("MaintenanceTaskLogs").Remove();
+        Read(controller, ServiceData.Card(CanLogs, file)).Save(ssm);
+        Assert.Equal("1520", ExtendedMessageStack.Load(ssm).UnitMemory.Descendants("Value").Single().Value);
     }
 
     [Fact]
