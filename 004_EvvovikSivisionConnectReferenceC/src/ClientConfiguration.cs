@@ -107,7 +107,7 @@ namespace Evvovik.SivisionConnect.ReferenceClient
 				if (value != _DeviceKey)
 				{
 					_DeviceKey = value;
-					OnPropertyChanged("deviceKey");
+					OnPropertyChanged("DeviceKey");
 				}
 			}
 		}

@@ -79,7 +79,7 @@ public class ClientConfigurationTests
         var changed = new List<string>();
         target.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
         source.CopyTo(target);
-        Assert.Equal(new[] { "SivisionConnectPortNumber", "deviceKey", "ClientConfigurationSettings" }, changed);
+        Assert.Equal(new[] { "SivisionConnectPortNumber", "DeviceKey", "ClientConfigurationSettings" }, changed);
         Assert.Throws<ArgumentNullException>(() => source.CopyTo(null));
     }
 
