@@ -279,7 +279,8 @@ namespace Evvovik.DentalUnitControl.Service {
                     } else {
                         messageStack.m_ServiceMessages.Merge(serviceMessages);
                     }
-                } catch (XmlException) {
+                } catch (XmlException ex) {
+                    throw new InvalidDataException("Unknown file format", ex);
                 } catch (Exception) {
                 }
 
@@ -291,7 +292,8 @@ namespace Evvovik.DentalUnitControl.Service {
                     } else {
                         messageStack.m_UnitConfiguration.Merge(unitConfiguration);
                     }
-                } catch (XmlException) {
+                } catch (XmlException ex) {
+                    throw new InvalidDataException("Unknown file format", ex);
                 } catch (Exception) {
                 }
 
@@ -303,7 +305,8 @@ namespace Evvovik.DentalUnitControl.Service {
                     } else {
                         messageStack.m_ServiceProtocols.Merge(serviceProtocols);
                     }
-                } catch (XmlException) {
+                } catch (XmlException ex) {
+                    throw new InvalidDataException("Unknown file format", ex);
                 } catch (Exception) {
                 }
 
@@ -338,6 +341,9 @@ namespace Evvovik.DentalUnitControl.Service {
                     DataSet serviceMessages = new DataSet();
                     try {
                         serviceMessages.ReadXml(fileName);
+                        if (serviceMessages.Tables["Message"] == null) {
+                            throw new InvalidDataException("Unknown file format");
+                        }
 
                         if (!serviceMessages.Tables["Message"].Columns.Contains("DentalUnitType_DUMC")) {
                             DataColumn newDataColumn = serviceMessages.Tables["Message"].Columns.Add("DentalUnitType_DUMC");

@@ -1079,21 +1079,20 @@ namespace Evvovik.DentalUnitControl.Service
                             // range is given.
                             var logfileDate = DateTime.ParseExact(logMessageDate, "yyMMdd", null);
 
-                            // When either bound is null, no date filtering happens at all, so even
-                            // a single open bound returns every file whose name carries a valid
-                            // date. Both bounds are inclusive and are compared against the file
-                            // date at midnight. A from value of 08:00 on a given day therefore
-                            // drops that day's file, while an until value at any time on that day
-                            // keeps it.
-                            if (!fromDate.HasValue || !untilDate.HasValue)
+                            // A null bound leaves that side open; with both null, every file whose
+                            // name carries a valid date is returned. Both bounds are inclusive and
+                            // are compared against the file date at midnight. A from value of 08:00
+                            // on a given day therefore drops that day's file, while an until value
+                            // at any time on that day keeps it.
+                            if (!fromDate.HasValue && !untilDate.HasValue)
                             {
                                 // single file export
                                 result.Add(filePath);
                             }
-                            else if (fromDate <= logfileDate)
+                            else if (!fromDate.HasValue || fromDate <= logfileDate)
                             {
                                 // might be in from and until range
-                                if (logfileDate <= untilDate)
+                                if (!untilDate.HasValue || logfileDate <= untilDate)
                                 {
                                     result.Add(filePath);
                                 }
@@ -1267,7 +1266,7 @@ namespace Evvovik.DentalUnitControl.Service
                     case ServiceManagementTaskResult.Error:
                         return Resources.TaskResult_Error;
                     default:
-                        return string.Format("[Unknown task state: {0}]", this.m_CurrentTask.TaskState);
+                        return string.Format("[Unknown task result: {0}]", this.m_CurrentTask.TaskResult);
                 }
             }
         }

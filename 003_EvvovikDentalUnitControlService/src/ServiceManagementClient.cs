@@ -214,7 +214,7 @@ namespace Evvovik.DentalUnitControl.Service
                     case ServiceManagementTaskResult.Error:
                         return Properties.Resources.TaskResult_Error;
                     default:
-                        return "[Unknown task state: " + m_CurrentTask.TaskState.ToString() + "]";
+                        return "[Unknown task result: " + m_CurrentTask.TaskResult.ToString() + "]";
                 }
             }
         }
@@ -1654,8 +1654,8 @@ namespace Evvovik.DentalUnitControl.Service
 
         /// <summary>
         /// Keeps names whose part after the first '_' starts with yyMMdd. Names that fail to split
-        /// or parse are logged and dropped, even when no filter is set. A filter applies only when
-        /// both bounds are given; with either bound null, every parsable name passes.
+        /// or parse are logged and dropped, even when no filter is set. A null bound leaves that
+        /// side open; with both null, every parsable name passes.
         /// </summary>
         private List<string> FilterFtpFileList(FtpItemInfoList listOfFileNamesToFilter, DateTime? fromDate, DateTime? untilDate)
         {
@@ -1676,7 +1676,7 @@ namespace Evvovik.DentalUnitControl.Service
 
                         DateTime parsedDateOfLogFile = DateTime.ParseExact(dateOfCurrentLogFile, "yyMMdd", null);
 
-                        if (fromDate == null || untilDate == null)
+                        if (fromDate == null && untilDate == null)
                         {
                             filteredListOfFileNames.Add(listOfFileNamesToFilter[i].Name);
                         }
@@ -1685,7 +1685,7 @@ namespace Evvovik.DentalUnitControl.Service
                             // Both bounds are inclusive, and the file date is compared at
                             // midnight. An until value with a time of day still includes that day,
                             // while a from value later than midnight excludes its own day.
-                            if (fromDate <= parsedDateOfLogFile && parsedDateOfLogFile <= untilDate)
+                            if ((fromDate == null || fromDate <= parsedDateOfLogFile) && (untilDate == null || parsedDateOfLogFile <= untilDate))
                             {
                                 filteredListOfFileNames.Add(listOfFileNamesToFilter[i].Name);
                             }

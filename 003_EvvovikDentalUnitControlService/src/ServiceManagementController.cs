@@ -178,6 +178,7 @@ namespace Evvovik.DentalUnitControl.Service
             m_CurrentNetworkSessionMessageStack = new ExtendedMessageStack();
             m_Clients.Clear();
             m_ProtocolError = false;
+            m_UnitsFetchingAllLogFiles = 0;
             // Held until every client is in the list and counted, as in
             // GetExtendedMessageStackAsync.
             lock (SyncLock)
@@ -714,8 +715,8 @@ namespace Evvovik.DentalUnitControl.Service
                         if (!(sender is ServiceManagementClient) && !(sender is ServiceFileReaderClient))
                             throw new InvalidCastException("Der Typ der Variable sender entsprach nicht dem erwarteten Typ (ServiceManagementClient oder ServiceFileReaderClient)");
                         // A unit going to StandBy resets the controller only when no network
-                        // clients are left. File reader clients are not counted here.
-                        if (m_Clients.Count == 0)
+                        // clients and no file reader clients are left.
+                        if (m_Clients.Count == 0 && m_ClientsFileReader.Count == 0)
                             m_CurrentTask.TaskState = ServiceManagementTaskState.StandBy;
                         break;
                     case ServiceManagementTaskState.GetMessageStackRequested:
@@ -896,7 +897,7 @@ namespace Evvovik.DentalUnitControl.Service
         /// </summary>
         public void CancelSaveCanLog()
         {
-            foreach(ServiceManagementClient client in m_Clients)
+            foreach(ServiceManagementClient client in m_Clients.ToArray())
             {
                 client.Cancel = true;
             }

@@ -139,8 +139,8 @@ namespace Evvovik.DentalUnitControl.Service
                 {
                     DUCPServiceMessagesEvent duCPServiceMessagesEvent = (DUCPServiceMessagesEvent)duCPServiceMessages.Item;
 
-                    // The event payload is not null-checked here, unlike the response payload.
-                    if (duCPServiceMessagesEvent.Item.GetType() == typeof(ServiceMessagesServiceMessages))
+                    // An event without payload is ignored.
+                    if (duCPServiceMessagesEvent.Item != null && duCPServiceMessagesEvent.Item.GetType() == typeof(ServiceMessagesServiceMessages))
                     {
                         if (LiveLogReceived != null)
                             LiveLogReceived(this, new ServiceMessagesLiveLogEventArgs(e, (ServiceMessagesServiceMessages)duCPServiceMessagesEvent.Item));

@@ -200,9 +200,9 @@ public class SdCardTests
         // Both bounds are inclusive at midnight; an until time of day still includes its day.
         Assert.Equal(new[] { "CanLog_260105_0930.log", "CanLog_260106_1402.log" },
             SaveCanLogs(new DateTime(2026, 1, 5), new DateTime(2026, 1, 6, 12, 0, 0), progress));
-        // A from time of day excludes its own day; a single bound does not filter.
+        // A from time of day excludes its own day; a single bound leaves the other side open.
         Assert.Equal(new[] { "CanLog_260106_1402.log" }, SaveCanLogs(new DateTime(2026, 1, 5, 8, 0, 0), new DateTime(2026, 1, 6), progress));
-        Assert.Equal(CanLogs.Take(3), SaveCanLogs(new DateTime(2026, 1, 6), null, progress));
+        Assert.Equal(new[] { "CanLog_260106_1402.log" }, SaveCanLogs(new DateTime(2026, 1, 6), null, progress));
         Assert.Throws<ArgumentException>(() => new ServiceManagementController().SaveCanLogFilesFromSdCardAsync(new DentalUnitSDCardDevice[0], "x.ssm", new DateTime(2026, 1, 6), new DateTime(2026, 1, 5)));
     }
 }
