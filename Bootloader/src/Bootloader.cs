@@ -1,5 +1,4 @@
 using System;
-using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 using System.IO;
 
@@ -113,7 +112,6 @@ namespace Bootloader
             FileStream stream = new FileStream(DateinameUndPfad, FileMode.Open);
             BinaryReader br = new BinaryReader(stream);
             byte[] ImageBuffer;
-            int ret;
             try
             {
                 // The buffer is one byte longer than the file, so the last element stays 0.
@@ -121,58 +119,47 @@ namespace Bootloader
                 br.Read(ImageBuffer, 0, checked((int)stream.Length));
                 br.Close();
                 stream.Close();
-                br = null;
-                stream = null;
             }
-            catch (Exception exception)
+            catch (Exception)
             {
-                ProjectData.SetProjectError(exception);
-                stream?.Close();
+                stream.Close();
                 privFehlerText = "1002: Die Image-Datei kann nicht eingelesen werden.";
-                ret = 1002;
-                ProjectData.ClearProjectError();
-                return ret;
+                return 1002;
             }
 
             // Byte 8 equal to 2 selects the new-mainboard loader. Otherwise byte 1000 must be 1
             // for the old-mainboard loader, and anything else, a file too short to hold the
             // marker included, is rejected with 1002. Both loaders are given the path, not this
             // buffer.
-            int funcruck =0;
-            // 1. Check        
             if (ImageBuffer.Length > 1000 && ImageBuffer[8] != 2 & 1 == ImageBuffer[1000])
             {
                 is_new_mainboard = false;
-                funcruck = ImageLaden_old_mainboard(ref DateinameUndPfad);
+                return ImageLaden_old_mainboard(ref DateinameUndPfad);
             }
             else if (ImageBuffer.Length > 8 && ImageBuffer[8] == 2)
             {
                 is_new_mainboard = true;
-                funcruck = ImageLaden_new_mainboard(ref DateinameUndPfad);
+                return ImageLaden_new_mainboard(ref DateinameUndPfad);
             }
             else
             {
-                ret = 1002;
                 privFehlerText = "1002: Die Image-Datei kann nicht eingelesen werden.";
-                return ret;
+                return 1002;
             }
-            return funcruck;
         }
 
         public int ImageReset()
         {
-            int ret = 0;
             if (!privImageGeladen)
             {
                 privFehlerText = "1004: Es wurde kein Firmware-Image geladen. Bitte laden Sie erst ein Firmware-Image.";
-                ret = 1004;
-                return ret;
+                return 1004;
             }
             // Rewinds to the first packet and clears any pending replies. The loaded image and its
             // mainboard kind are kept.
             PosZielBuffer = 0;
             AntwortZaehler = 0;
-            return ret;
+            return 0;
         }
 
         /// <summary>
@@ -181,27 +168,23 @@ namespace Bootloader
         /// </summary>
         public int PaketAbholen(ref byte[] Paket, ref int VerbleibendePakete, ref int ErwarteteAntwortpakete)
         {
-            int ret = 0;
             int i;
             if (!privImageGeladen)
             {
                 privFehlerText = "1004: Es wurde kein Firmware-Image geladen. Bitte laden Sie erst ein Firmware-Image.";
-                ret = 1004;
-                return ret;
+                return 1004;
             }
             if (PosZielBuffer >= privAnzPaketeImBuffer)
             {
                 privFehlerText = "1005: Das Ende des Image-Buffers ist erreicht. Es stehen keine weiteren Pakete zur Übertragung bereit.";
-                ret = 1005;
-                return ret;
+                return 1005;
             }
             // The first packet is never blocked. After that, every expected reply must be passed
             // in through AntwortpaketUebergeben before the next packet is handed out.
             if (PosZielBuffer > 0 && AntwortZaehler > 0)
             {
                 privFehlerText = "1006: Das Antwortpaket der Kamera wurde nach dem Abholen des letzten Pakets nicht übergeben. Bitte übergeben Sie erst das Antwortpaket bevor Sie das nächste Paket abholen.";
-                ret = 1006;
-                return ret;
+                return 1006;
             }
             for (i = 0; i <= 7; i = checked(i + 1))
             {
@@ -222,17 +205,15 @@ namespace Bootloader
             // gives 9.
             VerbleibendePakete = checked(privAnzPaketeImBuffer - PosZielBuffer - 1);
             PosZielBuffer = checked(PosZielBuffer + 1);
-            return ret;
+            return 0;
         }
 
         public int AntwortpaketUebergeben(ref byte[] Paket)
         {
-            int ret = 0;
             if (!privImageGeladen)
             {
                 privFehlerText = "1004: Es wurde kein Firmware-Image geladen. Bitte laden Sie erst ein Firmware-Image.";
-                ret = 1004;
-                return ret;
+                return 1004;
             }
 
             // In simulation the reply counter is neither checked nor decremented, and any packet
@@ -240,8 +221,7 @@ namespace Bootloader
             if (AntwortZaehler == 0 && !Sim)
             {
                 privFehlerText = "1007: Es wird kein Antwortpaket erwartet. Ein Antwortpaket wird nur erwartet, wenn zuvor ein Paket zur Übertragung an die Kamera abygeholt wurde.";
-                ret = 1007;
-                return ret;
+                return 1007;
             }
             if (!Sim)
             {
@@ -274,8 +254,7 @@ namespace Bootloader
                     PosZielBuffer = 0;
                     AntwortZaehler = 0;
                     privFehlerText = "1008: Das Firmware-Image ist an die Kamera mit der Seriennummer " + Conversions.ToString(privImageInfo.SeriennummerKamera) + " gebunden und kann nichtauf die Kamera mit der Seriennummer " + Conversions.ToString(KameraSN) + " übertragen werden.";
-                    ret = 1008;
-                    return ret;
+                    return 1008;
                 }
                 var Info = privImageInfo;
                 bool Error = false;
@@ -307,11 +286,10 @@ namespace Bootloader
                     PosZielBuffer = 0;
                     AntwortZaehler = 0;
                     privFehlerText = "1008: Das Firmware-Image ist für einen anderen Kameratyp und kann nicht übertragen werden.";
-                    ret = 1008;
-                    return ret;
+                    return 1008;
                 }
             }
-            return ret;
+            return 0;
         }
     }
 
