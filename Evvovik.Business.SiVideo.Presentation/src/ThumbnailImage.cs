@@ -25,7 +25,7 @@ namespace Evvovik.Business.SiVideo.Presentation
 		/// This constitutent stores the thumbnail key information
 		/// </summary>
 		private int key;
-        private Color selectedColer = System.Drawing.Color.Orange;
+        private Color selectedColor = System.Drawing.Color.Orange;
         /// <summary>
         /// Matches the designer back colour of the tile and picture box, so an unselected tile
         /// blends in.
@@ -67,7 +67,7 @@ namespace Evvovik.Business.SiVideo.Presentation
                 // Colours are reapplied even when the value is unchanged.
                 if (value)
                 {
-                    this.panelParent.BackColor = this.selectedColer;
+                    this.panelParent.BackColor = this.selectedColor;
                     this.labelNumber.ForeColor = this.selectedNumberColor;
                 }
                 else

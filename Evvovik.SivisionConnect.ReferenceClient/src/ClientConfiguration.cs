@@ -177,15 +177,15 @@ namespace Evvovik.SivisionConnect.ReferenceClient
 			Assembly executingAssembly = Assembly.GetEntryAssembly();
 
 			// Obtain the first company attribute and add it to the application data path
-			var versionAttribute = executingAssembly == null ? null : executingAssembly.GetCustomAttributes(true).Where(item => item is AssemblyCompanyAttribute).Select(item => (AssemblyCompanyAttribute)item).FirstOrDefault();
-			string productVersion = versionAttribute != null && !String.IsNullOrEmpty(versionAttribute.Company) ? versionAttribute.Company : "Evvovik Dental Systems";
+			var companyAttribute = executingAssembly == null ? null : executingAssembly.GetCustomAttributes(true).OfType<AssemblyCompanyAttribute>().FirstOrDefault();
+			string companyName = companyAttribute != null && !String.IsNullOrEmpty(companyAttribute.Company) ? companyAttribute.Company : "Evvovik Dental Systems";
 
 			// Obtain the first product attribute and add it to the application data path
-			var fileVersionAttribute = executingAssembly == null ? null : executingAssembly.GetCustomAttributes(true).Where(item => item is AssemblyProductAttribute).Select(item => (AssemblyProductAttribute)item).FirstOrDefault();
-			string productPath = fileVersionAttribute != null && !string.IsNullOrEmpty(fileVersionAttribute.Product) ? fileVersionAttribute.Product : "SIVISION connect Reference Client";
+			var productAttribute = executingAssembly == null ? null : executingAssembly.GetCustomAttributes(true).OfType<AssemblyProductAttribute>().FirstOrDefault();
+			string productName = productAttribute != null && !string.IsNullOrEmpty(productAttribute.Product) ? productAttribute.Product : "SIVISION connect Reference Client";
 			// This gives LocalApplicationData\<company>\<product>, and the file goes under it as
 			// Configuration.xml.
-			return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), productVersion, productPath);
+			return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), companyName, productName);
 		}
 
 		/// <summary>
