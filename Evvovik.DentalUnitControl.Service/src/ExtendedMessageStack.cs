@@ -119,7 +119,7 @@ namespace Evvovik.DentalUnitControl.Service {
             m_ResultDirectory = Directory.CreateDirectory(rootDirectory.FullName + @"\" + dentalUnit.ToString());
             // if there is a valid serialnumber save it, so it can be used later
             if(!String.IsNullOrEmpty(dentalUnit.SerialNumber)){
-                m_SerialNumberNetworkDevice = dentalUnit.SerialNumber.Clone().ToString();
+                m_SerialNumberNetworkDevice = dentalUnit.SerialNumber;
             }
         }
         /// <summary>
@@ -191,9 +191,9 @@ namespace Evvovik.DentalUnitControl.Service {
             }
             if (!String.IsNullOrEmpty(messageStack.m_SerialNumberNetworkDevice)){
                 if(!String.IsNullOrEmpty(m_SerialNumberNetworkDevice)){
-                    m_SerialNumberNetworkDevice = m_SerialNumberNetworkDevice + ", " + messageStack.m_SerialNumberNetworkDevice.Clone();
+                    m_SerialNumberNetworkDevice = m_SerialNumberNetworkDevice + ", " + messageStack.m_SerialNumberNetworkDevice;
                 }else{
-                    m_SerialNumberNetworkDevice = messageStack.m_SerialNumberNetworkDevice.Clone().ToString();
+                    m_SerialNumberNetworkDevice = messageStack.m_SerialNumberNetworkDevice;
                 }
             }
         }
@@ -433,7 +433,7 @@ namespace Evvovik.DentalUnitControl.Service {
                         if (!String.IsNullOrEmpty(dentalUnit) && dentalUnit.Contains("(") && dentalUnit.Contains(")")) {
                             int startIndex = dentalUnit.IndexOf('(');
                             int endIndex = dentalUnit.IndexOf(')');
-                            string backupString = dentalUnit.Clone().ToString();
+                            string backupString = dentalUnit;
                             dentalUnit = dentalUnit.Remove(startIndex + 1, endIndex - startIndex - 1);
                             // if there is a serial number in the serial number field use it!
                             if(!String.IsNullOrEmpty(serialnumber)){

@@ -691,10 +691,10 @@ namespace Evvovik.DentalUnitControl.Service
                 {
                     // Any nonzero value marks the option as installed, but only a value of exactly
                     // 1 counts toward OptionsCount_DUMC. Values above 255 throw.
-                    Byte intInstalled = Convert.ToByte(optionRow["Installed"]);
-                    optionRow["OptionInstalled_DUMC"] = Convert.ToBoolean(intInstalled);
+                    Byte installed = Convert.ToByte(optionRow["Installed"]);
+                    optionRow["OptionInstalled_DUMC"] = Convert.ToBoolean(installed);
 
-                    if (intInstalled == 1)
+                    if (installed == 1)
                     {
                         optionsCount++;
                     }
@@ -702,13 +702,13 @@ namespace Evvovik.DentalUnitControl.Service
                     // Each Options row links an Options_Id to a Node_Id, and the option takes the
                     // Id of the node with that Node_Id. Without a match, NodeId_DUMC stays null.
                     // The int casts require Int32 id columns and non-null values.
-                    foreach (DataRow cnnRow in m_UnitConfiguration.Tables["Options"].Rows)
+                    foreach (DataRow optionsRow in m_UnitConfiguration.Tables["Options"].Rows)
                     {
-                        if ((int)cnnRow["Options_Id"] == (int)optionRow["Options_Id"])
+                        if ((int)optionsRow["Options_Id"] == (int)optionRow["Options_Id"])
                         {
                             foreach (DataRow configRow in m_UnitConfiguration.Tables["SystemConfigurationNodes"].Rows)
                             {
-                                if ((int)configRow["Node_Id"] == (int)cnnRow["Node_Id"])
+                                if ((int)configRow["Node_Id"] == (int)optionsRow["Node_Id"])
                                 {
                                     optionRow["NodeId_DUMC"] = configRow["Id"];
                                     break;

@@ -75,7 +75,7 @@ namespace Evvovik.DentalUnitControl.Service
         private bool m_StopLiveLogAsyncRunning;
         private bool m_GetUnitConfigurationAsyncRunning;
         private bool m_GetEasyTouchLogFilesAsyncRunning;
-        private short _tempPercentage;
+        private short m_LastFilesPercent;
         #endregion
         #endregion
         public ServiceManagementClient(DentalUnitNetworkDevice dentalUnit)
@@ -1209,13 +1209,13 @@ namespace Evvovik.DentalUnitControl.Service
                             // Convert.ToByte throws for values above 255 or for non-numeric text.
                             // OptionInstalled_DUMC is true for any non-zero value, but only a
                             // value of exactly 1 is counted in OptionsCount_DUMC.
-                            byte OptionInstalled = System.Convert.ToByte(optionRow["Installed"]);
-                            optionRow["OptionInstalled_DUMC"] = System.Convert.ToBoolean(OptionInstalled);
+                            byte installed = System.Convert.ToByte(optionRow["Installed"]);
+                            optionRow["OptionInstalled_DUMC"] = System.Convert.ToBoolean(installed);
                             if (m_UnitConfiguration.Tables["SystemConfigurationNodesOptions"].Columns.Contains("Info") && optionRow["Info"].ToString().Length > 0)
                             {
                                 optionRow["OptionInfo_DUMC"] = optionRow["Info"];
                             }
-                            if (OptionInstalled == 1)
+                            if (installed == 1)
                             {
                                 nodeOptionsInstalled++;
                             }
@@ -1224,13 +1224,13 @@ namespace Evvovik.DentalUnitControl.Service
                             // a node row, whose Id is copied. If no match is found, NodeId_DUMC
                             // stays DBNull. The (int) unboxing relies on the generated id columns
                             // being Int32.
-                            foreach (DataRow valuesRow in m_UnitConfiguration.Tables["Options"].Rows)
+                            foreach (DataRow optionsRow in m_UnitConfiguration.Tables["Options"].Rows)
                             {
-                                if ((int)valuesRow["Options_Id"] == (int)optionRow["Options_Id"])
+                                if ((int)optionsRow["Options_Id"] == (int)optionRow["Options_Id"])
                                 {
                                     foreach (DataRow nodeRow in m_UnitConfiguration.Tables["SystemConfigurationNodes"].Rows)
                                     {
-                                        if ((int)nodeRow["Node_Id"] == (int)valuesRow["Node_Id"])
+                                        if ((int)nodeRow["Node_Id"] == (int)optionsRow["Node_Id"])
                                         {
                                             optionRow["NodeId_DUMC"] = nodeRow["Id"];
                                             break;
@@ -1376,10 +1376,10 @@ namespace Evvovik.DentalUnitControl.Service
 
             bool success = true;
 
-            // With attemps <= MaxRetry, one start plus two retries are allowed. A third
-            // consecutive failure leaves attemps at 3, and the run is marked failed below.
+            // With attempts <= MaxRetry, one start plus two retries are allowed. A third
+            // consecutive failure leaves attempts at 3, and the run is marked failed below.
             const int MaxRetry = 2;
-            int attemps = 0;
+            int attempts = 0;
 
             IList<string> filenamesToReceive = null;
             IList<string> filenamesStillRemaining = null;
@@ -1521,7 +1521,7 @@ namespace Evvovik.DentalUnitControl.Service
                                     m_AnyLogFileFetched = true;
 
                                     filenamesStillRemaining.Remove(fileName);
-                                    attemps = 0; // reset retry counter after succesful download
+                                    attempts = 0; // reset retry counter after succesful download
                                 }
                             }
                             catch (Exception ex)
@@ -1531,7 +1531,7 @@ namespace Evvovik.DentalUnitControl.Service
                                 if (ex is FtpInvalidStateException || ex is FtpTimeoutException || ex is FtpReplyException)
                                 {
                                     nextRetry = true; // Connection Error,  retry fetching...
-                                    attemps++;
+                                    attempts++;
                                     Log.WriteEntry(null, AppLogEntryType.Debug, string.Format("Exception during ReceiveFile. Retry. ({0}): {1}", fileName, ex));
                                     break; // break out of foreach loop to retry with while loop
                                 }
@@ -1579,9 +1579,9 @@ namespace Evvovik.DentalUnitControl.Service
                         }
                     }
                 }
-            } while (nextRetry && attemps <= MaxRetry);
+            } while (nextRetry && attempts <= MaxRetry);
 
-            if (attemps > MaxRetry)
+            if (attempts > MaxRetry)
             {
                 success = false;
             }
@@ -1709,15 +1709,15 @@ namespace Evvovik.DentalUnitControl.Service
         {
             int percentPerFile = e.BytesPercent;
 
-            // _tempPercentage keeps the last value across files, so an unchanged FilesPercent
+            // m_LastFilesPercent keeps the last value across files, so an unchanged FilesPercent
             // produces neither a progress event nor a log entry.
-            if (e.FilesPercent == _tempPercentage)
+            if (e.FilesPercent == m_LastFilesPercent)
                 return;
 
             // Adds the share of the current file to the files already done. For example, with 10
             // files, a base of 30.0 and FilesPercent 50, the result is 30 + 5 + 0.5 = 35.5,
             // truncated to 35. The + 0.5 rounds to the nearest value.
-            int percentTotal = (int)(m_LogFileTransferPercentage + (((float)e.FilesPercent) / (float)m_FetchingCanLogFilesCount) + 0.5);
+            int percentTotal = (int)(m_LogFileTransferPercentage + ((float)e.FilesPercent / m_FetchingCanLogFilesCount) + 0.5);
 
             if (this.SaveCanLogFilesProgressChanged != null && m_IsCanLogFetch)
             {
@@ -1726,7 +1726,7 @@ namespace Evvovik.DentalUnitControl.Service
 
             ServiceManagementClient.Log.WriteEntry(this, AppLogEntryType.Debug, string.Format("Filename={0} PercentPerFile={1}% PercentTotal={2}%", e.RemoteFilename, percentPerFile, percentTotal));
             
-            _tempPercentage = (short)e.FilesPercent;
+            m_LastFilesPercent = (short)e.FilesPercent;
         }
 
         private void LogFtp_ReceivingFile(object sender, TransferringFileEventArgs e)

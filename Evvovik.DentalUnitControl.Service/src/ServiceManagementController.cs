@@ -96,17 +96,17 @@ namespace Evvovik.DentalUnitControl.Service
             {
             foreach (DentalUnitNetworkDevice dentalUnitNetworkDevice in dentalUnits)
             {
-                ServiceManagementClient SMC = new ServiceManagementClient(dentalUnitNetworkDevice);
-                m_Clients.Add(SMC);
+                ServiceManagementClient client = new ServiceManagementClient(dentalUnitNetworkDevice);
+                m_Clients.Add(client);
 
-                SMC.ConnectionStateChanged += Client_ConnectionStateChanged;
-                SMC.TaskStateChanged += Client_TaskStateChanged;
-                SMC.GetExtendedMessageStackCompleted += Client_GetExtendedMessageStackCompleted;
-                SMC.MessageStackUpdated += Client_MessageStackUpdated;
-                SMC.UnitConfigurationUpdated += Client_UnitConfigurationUpdated;
+                client.ConnectionStateChanged += Client_ConnectionStateChanged;
+                client.TaskStateChanged += Client_TaskStateChanged;
+                client.GetExtendedMessageStackCompleted += Client_GetExtendedMessageStackCompleted;
+                client.MessageStackUpdated += Client_MessageStackUpdated;
+                client.UnitConfigurationUpdated += Client_UnitConfigurationUpdated;
                 // All handlers are attached before the async call starts, so events raised early
                 // by the client are not lost.
-                SMC.GetExtendedMessageStackAsync(m_CurrentNetworkSessionMessageStack.ResultDirectory);
+                client.GetExtendedMessageStackAsync(m_CurrentNetworkSessionMessageStack.ResultDirectory);
             }
             }
         }
@@ -132,14 +132,14 @@ namespace Evvovik.DentalUnitControl.Service
             {
             foreach (DentalUnitNetworkDevice dentalUnitNetworkDevice in dentalUnits)
             {
-                ServiceManagementClient SMC = new ServiceManagementClient(dentalUnitNetworkDevice);
-                m_Clients.Add(SMC);
+                ServiceManagementClient client = new ServiceManagementClient(dentalUnitNetworkDevice);
+                m_Clients.Add(client);
 
-                SMC.ConnectionStateChanged += Client_ConnectionStateChanged;
-                SMC.TaskStateChanged += Client_TaskStateChanged;
-                SMC.UnitConfigurationUpdated += Client_UnitConfigurationUpdated;
-                SMC.GetUnitConfigurationCompleted += Client_GetUnitConfigurationCompleted;
-                SMC.GetUnitConfigurationAsync();
+                client.ConnectionStateChanged += Client_ConnectionStateChanged;
+                client.TaskStateChanged += Client_TaskStateChanged;
+                client.UnitConfigurationUpdated += Client_UnitConfigurationUpdated;
+                client.GetUnitConfigurationCompleted += Client_GetUnitConfigurationCompleted;
+                client.GetUnitConfigurationAsync();
             }
             }
         }
@@ -185,14 +185,14 @@ namespace Evvovik.DentalUnitControl.Service
             {
             foreach (DentalUnitNetworkDevice dentalUnitNetworkDevice in dentalUnits)
             {
-                ServiceManagementClient SMC = new ServiceManagementClient(dentalUnitNetworkDevice);
-                m_Clients.Add(SMC);
-                SMC.ConnectionStateChanged += Client_ConnectionStateChanged;
-                SMC.TaskStateChanged += Client_TaskStateChanged;
-                SMC.UnitConfigurationUpdated += Client_UnitConfigurationUpdated;
-                SMC.SaveCanLogFilesProgressChanged += client_GetCanLogFilesProgressChanged;
-                SMC.GetCanLogFilesCompleted += Client_GetAllLogFilesCompleted;
-                SMC.SaveCanLogFilesAsync(m_CurrentNetworkSessionMessageStack.ResultDirectory, from, until);
+                ServiceManagementClient client = new ServiceManagementClient(dentalUnitNetworkDevice);
+                m_Clients.Add(client);
+                client.ConnectionStateChanged += Client_ConnectionStateChanged;
+                client.TaskStateChanged += Client_TaskStateChanged;
+                client.UnitConfigurationUpdated += Client_UnitConfigurationUpdated;
+                client.SaveCanLogFilesProgressChanged += client_GetCanLogFilesProgressChanged;
+                client.GetCanLogFilesCompleted += Client_GetAllLogFilesCompleted;
+                client.SaveCanLogFilesAsync(m_CurrentNetworkSessionMessageStack.ResultDirectory, from, until);
             }
             // The count is taken after the loop, so it equals the number of units passed in. The
             // progress formula divides by it.
@@ -247,15 +247,15 @@ namespace Evvovik.DentalUnitControl.Service
             {
             foreach (DentalUnitSDCardDevice dentalUnitSDCardDevice in serviceUnits)
             {
-                ServiceFileReaderClient SMC = new ServiceFileReaderClient(dentalUnitSDCardDevice);
-                m_ClientsFileReader.Add(SMC);
+                ServiceFileReaderClient client = new ServiceFileReaderClient(dentalUnitSDCardDevice);
+                m_ClientsFileReader.Add(client);
 
-                SMC.TaskStateChanged += Client_TaskStateChanged;
-                SMC.GetServiceDataCompleted += Client_ReadServiceDataCompleted;
-                SMC.MessageStackUpdated += Client_MessageStackUpdated;
-                SMC.UnitConfigurationUpdated += Client_UnitConfigurationUpdated;
-                SMC.ServiceProtocolsUpdated += client_ServiceProtocolsUpdated;
-                SMC.GetServiceDataAsync(m_CurrentSDCardSessionMessageStack.ResultDirectory);
+                client.TaskStateChanged += Client_TaskStateChanged;
+                client.GetServiceDataCompleted += Client_ReadServiceDataCompleted;
+                client.MessageStackUpdated += Client_MessageStackUpdated;
+                client.UnitConfigurationUpdated += Client_UnitConfigurationUpdated;
+                client.ServiceProtocolsUpdated += client_ServiceProtocolsUpdated;
+                client.GetServiceDataAsync(m_CurrentSDCardSessionMessageStack.ResultDirectory);
             }
             }
         }
@@ -297,12 +297,12 @@ namespace Evvovik.DentalUnitControl.Service
             {
             foreach (DentalUnitSDCardDevice dentalUnitSDCardDevice in serviceUnits)
             {
-                ServiceFileReaderClient SMC = new ServiceFileReaderClient(dentalUnitSDCardDevice);
-                m_ClientsFileReader.Add(SMC);
-                SMC.TaskStateChanged += Client_TaskStateChanged;
-                SMC.GetCanLogAndServiceDataFilesProgressChanged += Client_GetCanLogAndServiceDataFilesProgressChanged;
-                SMC.GetCanLogAndServiceDataFilesCompleted += Client_GetCanLogAndServiceDataFilesCompleted;
-                SMC.GetCanLogAndServiceDataFilesAsync(m_CurrentSDCardSessionMessageStack.ResultDirectory, from, until);
+                ServiceFileReaderClient client = new ServiceFileReaderClient(dentalUnitSDCardDevice);
+                m_ClientsFileReader.Add(client);
+                client.TaskStateChanged += Client_TaskStateChanged;
+                client.GetCanLogAndServiceDataFilesProgressChanged += Client_GetCanLogAndServiceDataFilesProgressChanged;
+                client.GetCanLogAndServiceDataFilesCompleted += Client_GetCanLogAndServiceDataFilesCompleted;
+                client.GetCanLogAndServiceDataFilesAsync(m_CurrentSDCardSessionMessageStack.ResultDirectory, from, until);
             }
             }
         }
@@ -322,13 +322,13 @@ namespace Evvovik.DentalUnitControl.Service
                 if (m_CurrentSDCardSessionMessageStack != null && e != null && e.MessageStack != null)
                     m_CurrentSDCardSessionMessageStack.Merge(e.MessageStack);
 
-                ServiceFileReaderClient SMC = sender as ServiceFileReaderClient;
-                if (SMC != null)
+                ServiceFileReaderClient client = sender as ServiceFileReaderClient;
+                if (client != null)
                 {
-                    SMC.TaskStateChanged -= Client_TaskStateChanged;
-                    SMC.GetCanLogAndServiceDataFilesProgressChanged -= Client_GetCanLogAndServiceDataFilesProgressChanged;
-                    SMC.GetCanLogAndServiceDataFilesCompleted -= Client_GetCanLogAndServiceDataFilesCompleted;
-                    m_ClientsFileReader.Remove(SMC);
+                    client.TaskStateChanged -= Client_TaskStateChanged;
+                    client.GetCanLogAndServiceDataFilesProgressChanged -= Client_GetCanLogAndServiceDataFilesProgressChanged;
+                    client.GetCanLogAndServiceDataFilesCompleted -= Client_GetCanLogAndServiceDataFilesCompleted;
+                    m_ClientsFileReader.Remove(client);
                 }
                 // Only the reader that empties the list saves the result and raises the
                 // completion, so the result file is written once per operation.
@@ -390,15 +390,15 @@ namespace Evvovik.DentalUnitControl.Service
             {
             foreach (DentalUnitNetworkDevice dentalUnitNetworkDevice in dentalUnits)
             {
-                ServiceManagementClient SMC = new ServiceManagementClient(dentalUnitNetworkDevice);
-                m_Clients.Add(SMC);
-                SMC.ConnectionStateChanged += Client_ConnectionStateChanged;
-                SMC.TaskStateChanged += Client_TaskStateChanged;
-                SMC.LiveLogUpdated += Client_LiveLogDataReceived;
-                SMC.UnitConfigurationUpdated += Client_UnitConfigurationUpdated;
-                SMC.StartLiveLogCompleted += Client_StartLiveLogCompleted;
-                SMC.StopExtendedLiveLogCompleted += Client_StopExtendedLiveLogCompleted;
-                SMC.StartExtendedLiveLogAsync();
+                ServiceManagementClient client = new ServiceManagementClient(dentalUnitNetworkDevice);
+                m_Clients.Add(client);
+                client.ConnectionStateChanged += Client_ConnectionStateChanged;
+                client.TaskStateChanged += Client_TaskStateChanged;
+                client.LiveLogUpdated += Client_LiveLogDataReceived;
+                client.UnitConfigurationUpdated += Client_UnitConfigurationUpdated;
+                client.StartLiveLogCompleted += Client_StartLiveLogCompleted;
+                client.StopExtendedLiveLogCompleted += Client_StopExtendedLiveLogCompleted;
+                client.StartExtendedLiveLogAsync();
             }
             // The number of units whose live-log start is still pending.
             // Client_StartLiveLogCompleted counts it down and reports the overall result only once
@@ -770,9 +770,9 @@ namespace Evvovik.DentalUnitControl.Service
                 m_CurrentTask.TaskState == ServiceManagementTaskState.LiveLogPause)
             {
                 // A copy: a unit whose stop completes is removed from m_Clients meanwhile.
-                foreach (ServiceManagementClient SMC in m_Clients.ToArray())
+                foreach (ServiceManagementClient client in m_Clients.ToArray())
                 {
-                    SMC.StopExtendedLiveLogAsync(m_CurrentNetworkSessionMessageStack.ResultDirectory);
+                    client.StopExtendedLiveLogAsync(m_CurrentNetworkSessionMessageStack.ResultDirectory);
                 }
             }
         }
@@ -782,9 +782,9 @@ namespace Evvovik.DentalUnitControl.Service
             // clients' LiveLogPause notifications.
             if (m_CurrentTask.TaskState == ServiceManagementTaskState.LiveLogRunning)
             {
-                foreach (ServiceManagementClient SMC in m_Clients)
+                foreach (ServiceManagementClient client in m_Clients)
                 {
-                    SMC.PauseLiveLog();
+                    client.PauseLiveLog();
                 }
             }
         }
@@ -795,10 +795,10 @@ namespace Evvovik.DentalUnitControl.Service
                 // The last resumed client serves as the event sender. It stays null if no clients
                 // are left.
                 ServiceManagementClient lastClient = null;
-                foreach (ServiceManagementClient SMC in m_Clients)
+                foreach (ServiceManagementClient client in m_Clients)
                 {
-                    lastClient = SMC;
-                    SMC.ResumeLiveLog();
+                    lastClient = client;
+                    client.ResumeLiveLog();
                 }
                 // The state is set here rather than waiting for the clients, because client
                 // LiveLogRunning events are ignored by Client_TaskStateChanged.
