@@ -565,7 +565,7 @@ namespace Evvovik.DentalUnitControl.Service
             return null;
         }
         #endregion
-        #region Service messages get Easy Touch Log Files
+        #region Service messages get CAN log files
         internal void SaveCanLogFilesAsync(DirectoryInfo rootDirectory, DateTime? from = null, DateTime? until = null)
         {
             if (m_CurrentTask.TaskState != ServiceManagementTaskState.StandBy)

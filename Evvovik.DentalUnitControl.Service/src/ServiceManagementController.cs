@@ -190,7 +190,7 @@ namespace Evvovik.DentalUnitControl.Service
                 client.ConnectionStateChanged += Client_ConnectionStateChanged;
                 client.TaskStateChanged += Client_TaskStateChanged;
                 client.UnitConfigurationUpdated += Client_UnitConfigurationUpdated;
-                client.SaveCanLogFilesProgressChanged += client_GetCanLogFilesProgressChanged;
+                client.SaveCanLogFilesProgressChanged += Client_GetCanLogFilesProgressChanged;
                 client.GetCanLogFilesCompleted += Client_GetAllLogFilesCompleted;
                 client.SaveCanLogFilesAsync(m_CurrentNetworkSessionMessageStack.ResultDirectory, from, until);
             }
@@ -200,7 +200,7 @@ namespace Evvovik.DentalUnitControl.Service
             }
         }
 
-        void client_GetCanLogFilesProgressChanged(object sender, GetCanLogFilesProgressChangedEventArgs e)
+        void Client_GetCanLogFilesProgressChanged(object sender, GetCanLogFilesProgressChangedEventArgs e)
         {
             int actualProgress = 0;
             // When m_UnitsFetchingAllLogFiles is still zero, the progress stays at 0 and there is
@@ -254,7 +254,7 @@ namespace Evvovik.DentalUnitControl.Service
                 client.GetServiceDataCompleted += Client_ReadServiceDataCompleted;
                 client.MessageStackUpdated += Client_MessageStackUpdated;
                 client.UnitConfigurationUpdated += Client_UnitConfigurationUpdated;
-                client.ServiceProtocolsUpdated += client_ServiceProtocolsUpdated;
+                client.ServiceProtocolsUpdated += Client_ServiceProtocolsUpdated;
                 client.GetServiceDataAsync(m_CurrentSDCardSessionMessageStack.ResultDirectory);
             }
             }
@@ -435,7 +435,7 @@ namespace Evvovik.DentalUnitControl.Service
             }
         }
 
-        private void client_ServiceProtocolsUpdated(object sender, ServiceProtocolsUpdatedEventArgs e)
+        private void Client_ServiceProtocolsUpdated(object sender, ServiceProtocolsUpdatedEventArgs e)
         {
             lock (SyncLock)
             {
@@ -498,7 +498,7 @@ namespace Evvovik.DentalUnitControl.Service
                     client.ConnectionStateChanged -= Client_ConnectionStateChanged;
                     client.TaskStateChanged -= Client_TaskStateChanged;
                     client.GetCanLogFilesCompleted -= Client_GetAllLogFilesCompleted;
-                    client.SaveCanLogFilesProgressChanged -= client_GetCanLogFilesProgressChanged;
+                    client.SaveCanLogFilesProgressChanged -= Client_GetCanLogFilesProgressChanged;
                     if (client.ProtocolError)
                     {
                         m_ProtocolError = true;
